@@ -80,8 +80,9 @@ namespace XD_BasicCommunication.IO.Ports
             WriteHeader[3] = strASCIIaddress[1];
             WriteHeader[4] = strASCIIaddress[2];
             WriteHeader[5] = strASCIIaddress[3];
-            WriteHeader[6] = 0x30; //‘0’
-            WriteHeader[7] = 0x32; //‘2’ 报文个数【设置部分的个数】
+            byte[] count = Encoding.Default.GetBytes((strASCIIvalue.Length / 2).ToString("X2"));
+            WriteHeader[6] = count[0]; //报文个数【设置部分的字节数】，两位十六进制
+            WriteHeader[7] = count[1];
             for (int i = 0; i < strASCIIvalue.Length; i++)
             {
                 WriteHeader[8 + i] = strASCIIvalue[i];
@@ -337,6 +338,7 @@ namespace XD_BasicCommunication.IO.Ports
                     // GetValue how many registers to unpack.
                     _readHoldingRegister = true;
                     tmrTimeOut.Enabled = true;
+                    _timeOutState = false;
                     return true;
                 }
                 catch (Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); return false; }
@@ -377,6 +379,7 @@ namespace XD_BasicCommunication.IO.Ports
                     myCom.Write(CreateReadHeader(RegisterAddress(dataType, startAdress), a), 0, 11);
                     _readDoubleHoldingRegister = true;
                     tmrTimeOut.Enabled = true;
+                    _timeOutState = false;
                     return true;
                 }
                 catch (Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); return false; }
@@ -417,6 +420,7 @@ namespace XD_BasicCommunication.IO.Ports
                     myCom.Write(CreateReadHeader(ByteAddress(dataType, startAdress), a), 0, 11);
                     _readByteState = true;
                     tmrTimeOut.Enabled = true;
+                    _timeOutState = false;
                     return true;
                 }
                 catch (Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); return false; }
@@ -458,6 +462,7 @@ namespace XD_BasicCommunication.IO.Ports
                 myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), a), 0, 15);//个数传输ASCII码
 
                 tmrTimeOut.Enabled = true;
+                _timeOutState = false;
             }
             catch(Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); }
         }
@@ -513,6 +518,7 @@ namespace XD_BasicCommunication.IO.Ports
                 a = Encoding.Default.GetBytes(stringLow); //写入发送数据
                 myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), a), 0, 19);//个数传输ASCII码
                 tmrTimeOut.Enabled = true;
+                _timeOutState = false;
             }
             catch (Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); }
 
@@ -539,6 +545,7 @@ namespace XD_BasicCommunication.IO.Ports
                     // it off.
                     myCom.Write(CreateCoilWriteHeader(CoilAddress(dataType, startAddress), 0x37), 0, 9);
                     tmrTimeOut.Enabled = true;
+                    _timeOutState = false;
                     return true;
                 }
                 catch(Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); return false; }
@@ -563,6 +570,7 @@ namespace XD_BasicCommunication.IO.Ports
                 {
                     myCom.Write(CreateCoilWriteHeader(CoilAddress(dataType, startAddress), 0x38), 0, 9);
                     tmrTimeOut.Enabled = true;
+                    _timeOutState = false;
                     return true;
                 }
                 catch (Exception error) { ErrorMessage(new ErrorMessageEventArgs(error.Message)); return false; }

@@ -355,7 +355,7 @@ namespace XD_BasicCommunication.IO.Ports
         public void ReadDoubleHoldingRegister(ushort slaveAddress, ushort startAddress, int number)
         {
             _readDoubleHoldingRegister = false;
-            _readDoubleHoldingRegisternumber = number;
+            _readDoubleHoldingRegisternumber = number < 1 ? 1 : number;
             // _readDoubleHoldingRegisternumber counts 32-bit values, while the request counts
             // 16-bit registers; 3 values request 6 registers, and the reply carries a byte count
             // of 12.

@@ -78,9 +78,7 @@ namespace XD_BasicCommunication.Tests
             using var pty = new PtyPair();
             var fx = Open(pty);
             fx.PresetMultipleRegister(100, 0x12345678);
-            string frame = pty.AsciiRequest(19);
-            Assert.Equal("\u0002110C8", frame.Substring(0, 6));
-            Assert.Equal("78563412\u0003", frame.Substring(8, 9));
+            Assert.Equal("\u0002110C80478563412\u000318", pty.AsciiRequest(19));
         }
 
         [Fact]
@@ -115,6 +113,20 @@ namespace XD_BasicCommunication.Tests
             pty.AsciiReply("\u00023412\u0003CE");
             Assert.True(PtyPair.WaitUntil(() => pty.Errors.Contains("报文响应超时")));
             Assert.Equal(0, fx.RegisterWordValue[0]);
+        }
+
+        [Fact]
+        public void A_read_after_a_timeout_is_answered_and_decoded()
+        {
+            using var pty = new PtyPair();
+            var fx = Open(pty, 100);
+            fx.ReadHoldingRegister("D", 0, 1);
+            pty.AsciiRequest(11);
+            Assert.True(PtyPair.WaitUntil(() => pty.Errors.Contains("报文响应超时")));
+            fx.ReadHoldingRegister("D", 0, 1);
+            pty.AsciiRequest(11);
+            pty.AsciiReply("\u00023412\u0003CD");
+            Assert.True(PtyPair.WaitUntil(() => fx.RegisterWordValue[0] == 0x1234));
         }
 
         [Fact]

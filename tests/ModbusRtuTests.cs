@@ -51,10 +51,23 @@ namespace XD_BasicCommunication.Tests
         {
             using var pty = new PtyPair();
             var modbus = pty.Open(new ModbusRtu(0, 0));
-            modbus.ReadDoubleHoldingRegister(1, 0, 1);
+            modbus.ReadDoubleHoldingRegister(1, 0, 2);
+            Assert.Equal("01 03 00 00 00 04 44 09", pty.Request(8));
+            pty.Reply("01 03 08 00 01 00 02 FF FF FF FE 3C 83");
+            Assert.True(PtyPair.WaitUntil(() => modbus.RegisterDoubleWordValue[1] == -2));
+            Assert.Equal(65538, modbus.RegisterDoubleWordValue[0]);
+        }
+
+        [Fact]
+        public void ReadDoubleHoldingRegister_with_number_0_reads_one_value()
+        {
+            using var pty = new PtyPair();
+            var modbus = pty.Open(new ModbusRtu(0, 0));
+            modbus.ReadDoubleHoldingRegister(1, 0, 0);
             Assert.Equal("01 03 00 00 00 02 C4 0B", pty.Request(8));
             pty.Reply("01 03 04 00 01 00 02 2A 32");
             Assert.True(PtyPair.WaitUntil(() => modbus.RegisterDoubleWordValue[0] == 65538));
+            Assert.Empty(pty.Errors);
         }
 
         [Fact]
