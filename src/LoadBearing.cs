@@ -170,11 +170,10 @@ namespace XD_BasicCommunication.IO.Ports
         /// </summary>
         protected virtual void ProcessingData() { }
         /// <summary>
-        /// 报文响应超时
+        /// 报文响应超时（AutoReset为false，计时器此时已停止）
         /// </summary>
         private void TmrTimeOut_Elapsed(object sender, ElapsedEventArgs e)
         {
-            tmrTimeOut.Enabled = false;
             _timeOutState = true;
             ErrorMessage(new ErrorMessageEventArgs("报文响应超时"));
         }
