@@ -199,13 +199,14 @@ namespace XD_BasicCommunication.IO.Ports
             switch (dataType)
             {
                 case "Y":
-                    // Eight points share one address byte. Y20 gives 20/8 = 2, so 0xA2 is sent as
-                    // "00A2". The remainder is dropped, so Y16 to Y23 map to the same address.
-                    intAddress = startAddress / 8 + 0xA0; // A0 二进制表达方式对应10100000
+                    // Y and X numbers are octal, as on the force path. Eight points share one
+                    // address byte: Y20 is point 16, 16/8 = 2, so 0xA2 is sent as "00A2", and Y20
+                    // to Y27 map to the same address.
+                    intAddress = Convert.ToUInt16(Convert.ToString(startAddress), 8) / 8 + 0xA0; // A0 二进制表达方式对应10100000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "X":
-                    intAddress = startAddress / 8 + 0x80; //80 2进制  10000000
+                    intAddress = Convert.ToUInt16(Convert.ToString(startAddress), 8) / 8 + 0x80; //80 2进制  10000000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "S":
@@ -213,18 +214,23 @@ namespace XD_BasicCommunication.IO.Ports
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "C":
-                    // Here C and T step by 2 per element, while X, Y, S and M are grouped by 8.
-                    intAddress = startAddress * 2 + 0x1C0;  //1C0 2进制 0000 0001 1100 0000
+                    // Like X, Y, S and M, C and T contacts are grouped by 8.
+                    intAddress = startAddress / 8 + 0x1C0;  //1C0 2进制 0000 0001 1100 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "T":
-                    intAddress = startAddress * 2 + 0xC0;  //C0  2进制  0000 0000 1100 0000
+                    intAddress = startAddress / 8 + 0xC0;  //C0  2进制  0000 0000 1100 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "M":
                     if (startAddress < 8000)
                     {
                         intAddress = startAddress / 8 + 0x100; //100 2进制  0000 0001 0000 0000
+                        stringAddress = Convert.ToString(intAddress, 16).ToUpper();
+                    }
+                    else   //M8000以后 特殊辅助继电器
+                    {
+                        intAddress = (startAddress - 8000) / 8 + 0x1E0;
                         stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     }
                     break;
@@ -263,6 +269,10 @@ namespace XD_BasicCommunication.IO.Ports
                     intAddress = (startData / 15) * 15 + startData % 15 + 0x500; //  500 2进制 0000 0101 0000 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
+                case "X":
+                    intAddress = Convert.ToUInt16(Convert.ToString(startAddress), 8) + 0x400; //  400 2进制 0000 0100 0000 0000
+                    stringAddress = Convert.ToString(intAddress, 16).ToUpper();
+                    break;
                 case "M":
                     if (startAddress < 8000)
                     {
@@ -272,8 +282,8 @@ namespace XD_BasicCommunication.IO.Ports
                     }
                     else   //M8000以后 特殊辅助继电器
                     {
-                        // M8000 gives 8000 + 0xF00 = 0x2E40, sent as "2E40".
-                        intAddress = (startAddress / 15) * 15 + startAddress % 15 + 0xF00; // F00 2进制 0000 1111 0000 0000
+                        // M8000 gives 8000 - 8000 + 0xF00 = 0xF00, sent as "0F00".
+                        intAddress = ((startAddress - 8000) / 15) * 15 + (startAddress - 8000) % 15 + 0xF00; // F00 2进制 0000 1111 0000 0000
                         stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     }
                     break;
@@ -316,6 +326,8 @@ namespace XD_BasicCommunication.IO.Ports
             {
                 //向PLC读数据
                 _readHoldingRegister = false;
+                // A flag left by a read that timed out would take this reply first in GetValue.
+                _readByteState = false;
                 try
                 {
                     byte[] a = new byte[2];
@@ -364,6 +376,8 @@ namespace XD_BasicCommunication.IO.Ports
                 try
                 {
                     _readDoubleHoldingRegister = false;
+                    _readByteState = false;
+                    _readHoldingRegister = false;
                     byte[] a = new byte[2];
                     if (number < 1)
                         number = 1;                           //一个字

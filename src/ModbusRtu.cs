@@ -355,6 +355,8 @@ namespace XD_BasicCommunication.IO.Ports
         public void ReadDoubleHoldingRegister(ushort slaveAddress, ushort startAddress, int number)
         {
             _readDoubleHoldingRegister = false;
+            // A word read that timed out would otherwise take a reply of the same byte count.
+            _readHoldingRegister = false;
             _readDoubleHoldingRegisternumber = number < 1 ? 1 : number;
             // _readDoubleHoldingRegisternumber counts 32-bit values, while the request counts
             // 16-bit registers; 3 values request 6 registers, and the reply carries a byte count

@@ -36,6 +36,16 @@ namespace XD_BasicCommunication.Tests
             Assert.Equal("0E02", pty.AsciiRequest(11).Substring(2, 4));
             fx.ReadByteStatus("M", 16, 1);
             Assert.Equal("0102", pty.AsciiRequest(11).Substring(2, 4));
+            fx.ReadByteStatus("M", 8008, 1);
+            Assert.Equal("01E1", pty.AsciiRequest(11).Substring(2, 4));
+            fx.ReadByteStatus("Y", 40, 1);
+            Assert.Equal("00A4", pty.AsciiRequest(11).Substring(2, 4));
+            fx.ReadByteStatus("T", 16, 1);
+            Assert.Equal("00C2", pty.AsciiRequest(11).Substring(2, 4));
+            fx.ForceSingleCoil_ON("X", 10);
+            Assert.Equal("0408", pty.AsciiRequest(9).Substring(2, 4));
+            fx.ForceSingleCoil_ON("M", 8002);
+            Assert.Equal("0F02", pty.AsciiRequest(9).Substring(2, 4));
         }
 
         [Fact]
@@ -120,7 +130,7 @@ namespace XD_BasicCommunication.Tests
         {
             using var pty = new PtyPair();
             var fx = Open(pty, 100);
-            fx.ReadHoldingRegister("D", 0, 1);
+            fx.ReadByteStatus("Y", 0, 1);
             pty.AsciiRequest(11);
             Assert.True(PtyPair.WaitUntil(() => pty.Errors.Contains("报文响应超时")));
             fx.ReadHoldingRegister("D", 0, 1);

@@ -71,6 +71,20 @@ namespace XD_BasicCommunication.Tests
         }
 
         [Fact]
+        public void A_double_read_after_a_word_read_timed_out_is_decoded_as_double()
+        {
+            using var pty = new PtyPair();
+            var modbus = pty.Open(new ModbusRtu(0, 100));
+            modbus.ReadHoldingRegister(1, 0, 2);
+            pty.Request(8);
+            Assert.True(PtyPair.WaitUntil(() => pty.Errors.Contains("报文响应超时")));
+            modbus.ReadDoubleHoldingRegister(1, 0, 1);
+            pty.Request(8);
+            pty.Reply("01 03 04 00 01 00 02 2A 32");
+            Assert.True(PtyPair.WaitUntil(() => modbus.RegisterDoubleWordValue[0] == 65538));
+        }
+
+        [Fact]
         public void ForceSingleCoil_sends_FF00_for_on_and_0000_for_off()
         {
             using var pty = new PtyPair();
