@@ -115,21 +115,21 @@ namespace XD_BasicCommunication.IO.Ports
         private bool ParseProtocol(byte[] data)
         {
             //读线圈状态
-            if (data[1] == 0x01 && data[2] == _readCoilsStatusnumber)
+            if (data[1] == _fctReadCoil && data[2] == _readCoilsStatusnumber)
             {
                 tmrTimeOut.Enabled = false;
                 Processing(_readCoilsStatusnumber, data, _coilsStatusValue);
                 return true;
             }
             //读离散输入状态
-            else if (data[1] == 0x02 && data[2] == _readInputStatusnumber)
+            else if (data[1] == _fctReadDiscreteInputs && data[2] == _readInputStatusnumber)
             {
                 tmrTimeOut.Enabled = false;
                 Processing(_readInputStatusnumber, data, _inputStatusValue);
                 return true;
             }
             //读保持2通道长的寄存器
-            else if (_readHoldingRegister && data[1] == 0x03 && data[2] == _readHoldingRegisternumber * 2)
+            else if (_readHoldingRegister && data[1] == _fctReadHoldingRegister && data[2] == _readHoldingRegisternumber * 2)
             {
                 tmrTimeOut.Enabled = false;
                 Processing(_readHoldingRegisternumber, data, _registerWordValue);
@@ -137,7 +137,7 @@ namespace XD_BasicCommunication.IO.Ports
                 return true;
             }
             //读保持4通道长的寄存器
-            else if (_readDoubleHoldingRegister && data[1] == 0x03 && data[2] == _readDoubleHoldingRegisternumber * 4)
+            else if (_readDoubleHoldingRegister && data[1] == _fctReadHoldingRegister && data[2] == _readDoubleHoldingRegisternumber * 4)
             {
                 tmrTimeOut.Enabled = false;
                 Processing(_readDoubleHoldingRegisternumber, data, _registerDoubleWordValue);
@@ -145,7 +145,7 @@ namespace XD_BasicCommunication.IO.Ports
                 return true;
             }
             //处理命令返回
-            else if (data[1] == 0x0F || data[1] == 0x10 || data[1] == 0x05 || data[1] == 0x06)
+            else if (data[1] == _fctWriteMultipleCoils || data[1] == _fctWriteMultipleRegister || data[1] == _fctWriteSingleCoil || data[1] == _fctWriteSingleRegister)
             {
                 // Write replies only stop the timeout; their echoed address and value are not
                 // compared.
@@ -302,7 +302,7 @@ namespace XD_BasicCommunication.IO.Ports
             {
                 _readCoilsStatusnumber = number / 8 + 1;
             }
-            myCom.Write(CreateReadHeader((byte)slaveAddress, (ushort)startAddress, number, _fctReadCoil), 0, 8);
+            myCom.Write(CreateReadHeader((byte)slaveAddress, startAddress, number, _fctReadCoil), 0, 8);
             tmrTimeOut.Enabled = true;
             _timeOutState = false;
         }
@@ -413,8 +413,7 @@ namespace XD_BasicCommunication.IO.Ports
         public void PresetMultipleRegister(ushort slaveAddress, ushort startAddress, int value)
         {
             byte[] header = CreateWriteHeader((byte)slaveAddress, startAddress, 2, 4, _fctWriteMultipleRegister);
-            byte[] bdata = new byte[4];
-            bdata = BitConverter.GetBytes(value);
+            byte[] bdata = BitConverter.GetBytes(value);
             // On a little-endian machine (BitConverter.IsLittleEndian), bdata[3] is the most
             // significant byte, so 0x12345678 is sent as 12 34 56 78, high register first.
             header[7] = bdata[3];
