@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using XD_BasicCommunication.IO.Ports;
 
 namespace XD_BasicCommunication.IO.Ports
 {
@@ -45,7 +44,7 @@ namespace XD_BasicCommunication.IO.Ports
             // Frame layout: STX, command '0', 4 ASCII address chars, 2 ASCII count chars, ETX and
             // 2 checksum chars, for 11 bytes. The callers write exactly 11.
             byte[] WriteHeader = new byte[11];
-            byte[] checkSum = new byte[2];        //从‘0’开始校验,目的是除去帧头2个字节5位数据            
+            byte[] checkSum;        //从‘0’开始校验,目的是除去帧头2个字节5位数据            
             WriteHeader[0] = 0x02;     //帧头STX           
             WriteHeader[1] = 0x30;  // '0'     //固定FX系列，表示对位元件进行读操作指令COMMAND       
             WriteHeader[2] = strASCIIaddress[0];
@@ -73,7 +72,7 @@ namespace XD_BasicCommunication.IO.Ports
             // The frame is 11 fixed bytes plus the data. 4 data chars give 15 bytes and 8 give 19,
             // the lengths PresetSingleRegister and PresetMultipleRegister write.
             byte[] WriteHeader = new byte[11 + strASCIIvalue.Length];
-            byte[] checkSum = new byte[2];        //启用校验
+            byte[] checkSum;        //启用校验
             WriteHeader[0] = 0x02;     //帧头STX
             WriteHeader[1] = 0x31; //'1'     //固定FX系列，表示对位元件进行写操作指令COMMAND	
             WriteHeader[2] = strASCIIaddress[0];
@@ -108,7 +107,7 @@ namespace XD_BasicCommunication.IO.Ports
             // This frame is 9 bytes: STX, command, 4 address chars, ETX and 2 checksum chars, with
             // no count field.
             byte[] WriteHeader = new byte[9];
-            byte[] checkSum = new byte[2];        //从‘0’开始校验,目的是除去帧头2个字节5位数据            
+            byte[] checkSum;        //从‘0’开始校验,目的是除去帧头2个字节5位数据            
             WriteHeader[0] = 0x02;     //帧头STX           
             WriteHeader[1] = (byte)command;// '7'/'8'     //固定FX系列，表示对位元件进行强制操作指令COMMAND       
             WriteHeader[2] = strASCIIaddress[0];
@@ -132,7 +131,7 @@ namespace XD_BasicCommunication.IO.Ports
         /// <returns></returns>
         private byte[] RegisterAddress(string dataType, ushort startAdress)
         {
-            byte[] dataAdress = new byte[4];          //存放地址数据
+            byte[] dataAdress;          //存放地址数据
             int intAddress;
             string stringAddress = "";
             switch (dataType)
@@ -193,7 +192,7 @@ namespace XD_BasicCommunication.IO.Ports
         /// <returns></returns>
         private byte[] ByteAddress(string dataType, ushort startAddress)
         {
-            byte[] dataAdress = new byte[4];          //存放地址数据
+            byte[] dataAdress;          //存放地址数据
             int intAddress;
             string stringAddress = "";
             switch (dataType)
@@ -252,7 +251,7 @@ namespace XD_BasicCommunication.IO.Ports
         /// <returns></returns>
         private byte[] CoilAddress(string dataType, ushort startAddress)
         {
-            byte[] dataAdress = new byte[4];          //存放地址数据
+            byte[] dataAdress;          //存放地址数据
            int intAddress;
             string stringAddress = "";
             switch (dataType)
@@ -330,7 +329,6 @@ namespace XD_BasicCommunication.IO.Ports
                 _readByteState = false;
                 try
                 {
-                    byte[] a = new byte[2];
                     // A count of zero is raised to 1.
                     if (number < 1)
                         number = 1;                           //将字数量转为字符变量
@@ -343,8 +341,8 @@ namespace XD_BasicCommunication.IO.Ports
                         for (int j = AmountWord.Length; j < 2; j++)
                             AmountWord = "0" + AmountWord;
                     }
-                    a = Encoding.Default.GetBytes(AmountWord);
-                    myCom.Write(CreateReadHeader(RegisterAddress(dataType, startAdress), a), 0, 11);//对地址进行编码
+                    byte[] asciiNumber = Encoding.Default.GetBytes(AmountWord);
+                    myCom.Write(CreateReadHeader(RegisterAddress(dataType, startAdress), asciiNumber), 0, 11);//对地址进行编码
                     // The flag is set only after Write returns, so a reply is decoded as a word
                     // read only when the request actually went out. The count stored above tells
                     // GetValue how many registers to unpack.
@@ -378,7 +376,6 @@ namespace XD_BasicCommunication.IO.Ports
                     _readDoubleHoldingRegister = false;
                     _readByteState = false;
                     _readHoldingRegister = false;
-                    byte[] a = new byte[2];
                     if (number < 1)
                         number = 1;                           //一个字
                     // Each double word is four bytes. 3 double words is 12 bytes, sent as "0C".
@@ -389,8 +386,8 @@ namespace XD_BasicCommunication.IO.Ports
                         for (int j = AmountWord.Length; j < 2; j++)
                             AmountWord = "0" + AmountWord;
                     }
-                    a = Encoding.Default.GetBytes(AmountWord);
-                    myCom.Write(CreateReadHeader(RegisterAddress(dataType, startAdress), a), 0, 11);
+                    byte[] asciiNumber = Encoding.Default.GetBytes(AmountWord);
+                    myCom.Write(CreateReadHeader(RegisterAddress(dataType, startAdress), asciiNumber), 0, 11);
                     _readDoubleHoldingRegister = true;
                     tmrTimeOut.Enabled = true;
                     _timeOutState = false;
@@ -418,7 +415,6 @@ namespace XD_BasicCommunication.IO.Ports
                 try
                 {
                     _readByteState = false;
-                    byte[] a = new byte[2];
                     if (number < 1)
                         number = 1;                                      //如果读取数量小于1，则取1。实际上读取数量范围就是1-128，
                     // The count is in bytes of eight points, not single points. 2 is sent as "02",
@@ -430,8 +426,8 @@ namespace XD_BasicCommunication.IO.Ports
                         for (int j = AmountWord.Length; j < 2; j++)
                             AmountWord = "0" + AmountWord;
                     }
-                    a = Encoding.Default.GetBytes(AmountWord);
-                    myCom.Write(CreateReadHeader(ByteAddress(dataType, startAdress), a), 0, 11);
+                    byte[] asciiNumber = Encoding.Default.GetBytes(AmountWord);
+                    myCom.Write(CreateReadHeader(ByteAddress(dataType, startAdress), asciiNumber), 0, 11);
                     _readByteState = true;
                     tmrTimeOut.Enabled = true;
                     _timeOutState = false;
@@ -451,7 +447,6 @@ namespace XD_BasicCommunication.IO.Ports
             try
             {
                 byte[] values = new byte[2];
-                byte[] a = new byte[4];
                 string stringLow = "";
                 string stringhigh = "";
                 // The low byte goes first, then the high byte. 0x1234 is sent as "3412" and -1 as
@@ -472,8 +467,8 @@ namespace XD_BasicCommunication.IO.Ports
                         stringhigh = "0" + stringhigh;
                 }
                 stringLow += stringhigh;
-                a = Encoding.Default.GetBytes(stringLow); //写入发送数据
-                myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), a), 0, 15);//个数传输ASCII码
+                byte[] asciiValue = Encoding.Default.GetBytes(stringLow); //写入发送数据
+                myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), asciiValue), 0, 15);//个数传输ASCII码
 
                 tmrTimeOut.Enabled = true;
                 _timeOutState = false;
@@ -490,8 +485,7 @@ namespace XD_BasicCommunication.IO.Ports
         {
             try
             {
-                byte[] values = new byte[4];
-                byte[] a = new byte[8];
+                byte[] values;
                 // BitConverter returns the low byte first on little-endian hosts. So 0x12345678 is
                 // sent as "78563412", and GetValue decodes that layout back.
                 values = BitConverter.GetBytes(value);
@@ -529,8 +523,8 @@ namespace XD_BasicCommunication.IO.Ports
                 }
 
                 stringLow = stringLow + stringHigh + StringLowMore + StringHighMore;
-                a = Encoding.Default.GetBytes(stringLow); //写入发送数据
-                myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), a), 0, 19);//个数传输ASCII码
+                byte[] asciiValue = Encoding.Default.GetBytes(stringLow); //写入发送数据
+                myCom.Write(CreateWriteHeader(RegisterAddress("D", startAddress), asciiValue), 0, 19);//个数传输ASCII码
                 tmrTimeOut.Enabled = true;
                 _timeOutState = false;
             }
@@ -631,7 +625,7 @@ namespace XD_BasicCommunication.IO.Ports
                         }
                         else if (dateTemp[0] == 0x02 && dateTemp.Length > 4)//判断是数据采集
                         {
-                            byte[] dataWord = new byte[2];
+                            byte[] dataWord;
                             //校验和 至少4个字节
                             byte[] checkSumByte = new byte[dateTemp.Length - 2];    //除去末尾2位校验和
                             for (int i = 0; i < checkSumByte.Length; i++)
@@ -679,7 +673,7 @@ namespace XD_BasicCommunication.IO.Ports
                     // Data chars start at index 1, right after STX, with two hex chars per byte.
                     stringValue += (char)receiveData[1 + i * 2];
                     stringValue += (char)receiveData[2 + i * 2];  //高四位 +低四位    
-                    int hex = Convert.ToInt32(stringValue.ToString(), 16);     //把这个16进制数据存放到整数hex变量当中
+                    int hex = Convert.ToInt32(stringValue, 16);     //把这个16进制数据存放到整数hex变量当中
                     // "A5" gives 165, which becomes "10100101". The last char lands in [i,0], so j
                     // is the bit weight: [i,0] is true and [i,1] is false.
                     strBinary = Convert.ToString(hex, 2);       //转为2进制字符串 ‘00000000’
@@ -694,7 +688,7 @@ namespace XD_BasicCommunication.IO.Ports
                     for (short j = 7; j >= 0; j--)
                     {
                         //_coilsStatusValue二维线圈定义的数据为[x,0-7]
-                        _coilsStatusValue[i,j]=((strBinary.Substring(7 - j, 1) == "1") ? true : false); //7-j  从j开始取一个字符
+                        _coilsStatusValue[i,j]=strBinary.Substring(7 - j, 1) == "1"; //7-j  从j开始取一个字符
                     }
                 }
             }
