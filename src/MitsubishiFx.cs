@@ -263,9 +263,8 @@ namespace XD_BasicCommunication.IO.Ports
                     // ForceSingleCoil_OFF catch it and return false.
                     string address = Convert.ToString(startAddress);
                     ushort startData = Convert.ToUInt16(address, 8);
-                    // (a/15)*15 + a%15 equals a for non-negative a, so the result is startData +
-                    // 0x500. Y10 gives 0x508, sent as "0508".
-                    intAddress = (startData / 15) * 15 + startData % 15 + 0x500; //  500 2进制 0000 0101 0000 0000
+                    // Y10 gives 0x508, sent as "0508".
+                    intAddress = startData + 0x500; //  500 2进制 0000 0101 0000 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
                 case "X":
@@ -276,26 +275,26 @@ namespace XD_BasicCommunication.IO.Ports
                     if (startAddress < 8000)
                     {
                         // M100 gives 100 + 0x800 = 0x864, sent as "0864".
-                        intAddress = (startAddress / 15) * 15 + startAddress % 15 + 0x800; // 800 2进制 0000 1000 0000 0000
+                        intAddress = startAddress + 0x800; // 800 2进制 0000 1000 0000 0000
                         stringAddress = Convert.ToString(intAddress, 16).ToUpper();                    
                     }
                     else   //M8000以后 特殊辅助继电器
                     {
                         // M8000 gives 8000 - 8000 + 0xF00 = 0xF00, sent as "0F00".
-                        intAddress = ((startAddress - 8000) / 15) * 15 + (startAddress - 8000) % 15 + 0xF00; // F00 2进制 0000 1111 0000 0000
+                        intAddress = startAddress - 8000 + 0xF00; // F00 2进制 0000 1111 0000 0000
                         stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     }
                     break;
                 case "S":
-                    intAddress = (startAddress / 15) * 15 + startAddress % 15 + 0; // 0 2进制 0000 0000 0000 0000
+                    intAddress = startAddress + 0; // 0 2进制 0000 0000 0000 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();                  
                     break;
                 case "T":
-                    intAddress = (startAddress / 15) * 15 + startAddress % 15 + 0x600; // 600 2进制 0000 0110 0000 0000
+                    intAddress = startAddress + 0x600; // 600 2进制 0000 0110 0000 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();                  
                     break;
                 case "C":
-                    intAddress = (startAddress / 15) * 15 + startAddress % 15 + 0xE00;  // E00 2进制 0000 1110 0000 0000
+                    intAddress = startAddress + 0xE00;  // E00 2进制 0000 1110 0000 0000
                     stringAddress = Convert.ToString(intAddress, 16).ToUpper();
                     break;
             }
